@@ -8,8 +8,6 @@ namespace CustomInjuredMod
 {
     public partial class Main : Plugin
     {
-        private const string emsBagModelName = "xm_prop_x17_bag_med_01a";
-
         private static uint ambulanceStuckTimer;
         private static Vehicle customAmbulance;
         private static Ped customMedic1, customMedic2;
@@ -89,6 +87,19 @@ namespace CustomInjuredMod
                     ambulanceStuckTimer = Game.GameTime;
                 }
             }
+        }
+
+        /// <summary>
+        /// Removes the ambulance's blip, the bag, both paramedics and the ambulance where they
+        /// exist, so that the next call starts from nothing.
+        /// </summary>
+        private static void CleanUpEMS()
+        {
+            if (ambulanceBlip) ambulanceBlip.Delete();
+            if (customBag) customBag.Delete();
+            if (customMedic1) customMedic1.Delete();
+            if (customMedic2) customMedic2.Delete();
+            if (customAmbulance) customAmbulance.Delete();
         }
     }
 }

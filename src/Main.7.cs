@@ -1,3 +1,4 @@
+using System.Linq;
 using Rage;
 using Rage.Native;
 using LSPD_First_Response.Mod.API;
@@ -30,6 +31,24 @@ namespace CustomInjuredMod
                 }
             }
             return false;
+        }
+
+        // GTA V's hospitals: Pillbox Hill, Central Los Santos, Mount Zonah, Sandy Shores, Paleto Bay.
+        private static readonly Vector3[] hospitals =
+        {
+            new Vector3(359.99f, -585.13f, 28.82f),
+            new Vector3(295.42f, -1447.42f, 29.97f),
+            new Vector3(-497.55f, -335.84f, 34.51f),
+            new Vector3(1839.26f, 3672.99f, 34.28f),
+            new Vector3(-247.91f, 6332.70f, 32.43f),
+        };
+
+        /// <summary>
+        /// The nearest hospital to the position, where the hospital transport wakes the player.
+        /// </summary>
+        private static Vector3 GetClosestHospital(Vector3 position)
+        {
+            return hospitals.OrderBy(h => Vector3.Distance(h, position)).First();
         }
 
         /// <summary>

@@ -2,10 +2,11 @@ using System.Media;
 using System.Windows.Forms;
 using LSPD_First_Response.Mod.API;
 using Rage;
+using Rage.Native;
 
 namespace CustomInjuredMod
 {
-    public class Main : Plugin
+    public partial class Main : Plugin
     {
         /// <summary>
         /// Armour is zeroed as a value as well as visually, so the officer loses its protection,

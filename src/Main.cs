@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using LSPD_First_Response.Mod.API;
 using Rage;
@@ -49,6 +52,30 @@ namespace CustomInjuredMod
 
         private static string[] supportMessages;
 
+        // Settings, read from the INI file by LoadSettings.
+        private static int healthThreshold, criticalHealthThreshold, daysInHospital, npcSurvivalRate, acceptDieCooldown;
+        private static bool enableCriticalPhase, enablePanicButton, enableVisualEffects, enableBlurEffect, enableHospitalOutfit;
+        private static Keys transportKey, acceptDieKey;
+
+        // Texts of the chosen language; the title is the plug-in's name in both.
+        private static string msgStartupTitle = "CustomInjuredState";
+        private static string msgStartupSubtitle, msgStartupText, msgIntegrationUB, msgIntegrationPR, msgIntegrationNone;
+        private static string msgDaysLater, msgHealed, msgNewSMS;
+        private static string msgCPR1, msgCPR2, msgCPR3, msgCPR4, msgCPR5, msgCPR6;
+        private static string msgPatientSaved, msgPatientDeceased, msgReportTitle, msgReportSubtitle;
+        private static string msgTotalPatients, msgSavedPatients, msgDeceasedPatients;
+        private static string msgPanicButton, msgBleedingOut, msgWaitingRescue;
+        private static string msgStatus, msgCriticalInjury, msgAcceptDie, msgCallEmergency;
+
+        // State of the player's injury and of the EMS call; times are game times in milliseconds.
+        private static bool isUBInstalled, isPRInstalled;
+        private static bool isInjured, isInCriticalPhase, isRecoveringOnSite, ambulanceCalled, panicButtonTriggered;
+        private static uint injuredTime, ambulanceCallTime, leaveVehicleTime, nextHeartbeatTime;
+        private static int totalPatients, savedPatients, deceasedPatients;
+        private static readonly List<Ped> treatedPeds = new List<Ped>();
+        private static readonly Random rnd = new Random();
+        private static GameFiber processLoopFiber, emsAftermathFiber;
+
         // ------------------------------------------------------------------
         // HOOKS & INITIALIZATION
         // ------------------------------------------------------------------
@@ -90,6 +117,33 @@ namespace CustomInjuredMod
             // Runs outside the character check because the screen blur is global and must be
             // cleared even with no player ped.
             NativeFunction.Natives.TRIGGER_SCREENBLUR_FADE_OUT(1000f);
+        }
+
+        /// <summary>
+        /// Whether an LSPDFR plug-in assembly of that name is loaded.
+        /// </summary>
+        private static bool IsPluginLoaded(string name)
+        {
+            return Functions.GetAllUserPlugins().Any(a => a.GetName().Name == name);
+        }
+
+        /// <summary>
+        /// Asks Ultimate Backup for panic backup, else Policing Redefined. Both are reached through
+        /// their loaded assembly, so the plugin still runs where either DLL is absent; with
+        /// neither, nothing is asked and the HUD keeps the bleeding-out text.
+        /// </summary>
+        private static void TriggerDynamicPanicButton()
+        {
+            if (isUBInstalled) CallPluginApi("UltimateBackup", "UltimateBackup.API.Functions", "callPanicButtonBackup", true);
+            else if (isPRInstalled) CallPluginApi("PolicingRedefined", "PolicingRedefined.API.BackupDispatchAPI", "RequestPanicBackup");
+            else return;
+            panicButtonTriggered = true;
+        }
+
+        private static void CallPluginApi(string assemblyName, string typeName, string methodName, params object[] args)
+        {
+            Assembly plugin = Functions.GetAllUserPlugins().First(a => a.GetName().Name == assemblyName);
+            plugin.GetType(typeName, true).GetMethod(methodName).Invoke(null, args);
         }
 
         // ------------------------------------------------------------------
