@@ -22,7 +22,7 @@ namespace Rage
         {
             Vector3 to = new Vector3(point.X - entity.Position.X, point.Y - entity.Position.Y, 0f);
             float distance = Vector3.Distance(to, Vector3.Zero);
-            if (distance <= stopDistance || distance < 0.01f) return false;
+            if (distance <= stopDistance + 0.01f) return false;
             float step = Math.Min(speed * seconds, distance - stopDistance) / distance;
             entity.Position = new Vector3(entity.Position.X + to.X * step, entity.Position.Y + to.Y * step, entity.Position.Z);
             entity.Heading = to.ToHeading();
