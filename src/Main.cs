@@ -140,6 +140,9 @@ namespace CustomInjuredMod
             panicButtonTriggered = true;
         }
 
+        /// <summary>
+        /// Calls a static method of a loaded LSPDFR plug-in's API through reflection.
+        /// </summary>
         private static void CallPluginApi(string assemblyName, string typeName, string methodName, params object[] args)
         {
             Assembly plugin = Functions.GetAllUserPlugins().First(a => a.GetName().Name == assemblyName);
