@@ -500,12 +500,11 @@ namespace CustomInjuredMod
                     // of leaving the player invincible and ignored. The EMS entities are not
                     // removed here, so the next injury clears them.
                     Game.LogTrivial("[CustomInjuredMod] ERREUR RÉCUPÉRÉE DANS LA BOUCLE PRINCIPALE: " + ex.Message);
-                    if (Game.LocalPlayer.Character != null)
-                    {
-                        Game.LocalPlayer.Character.IsInvincible = false;
-                        NativeFunction.Natives.SET_EVERYONE_IGNORE_PLAYER(Game.LocalPlayer, false);
-                        NativeFunction.Natives.SET_POLICE_IGNORE_PLAYER(Game.LocalPlayer, false);
-                    }
+                    // The ped may be the invalid handle that threw; the ignore flags belong to the
+                    // player and are undone either way.
+                    if (Game.LocalPlayer.Character) Game.LocalPlayer.Character.IsInvincible = false;
+                    NativeFunction.Natives.SET_EVERYONE_IGNORE_PLAYER(Game.LocalPlayer, false);
+                    NativeFunction.Natives.SET_POLICE_IGNORE_PLAYER(Game.LocalPlayer, false);
                     isInjured = false;
                     isRecoveringOnSite = false;
                     emsState = 0;

@@ -54,7 +54,8 @@ namespace CustomInjuredMod
             if (customAmbulance && customAmbulance.Exists())
             {
                 // Nearest first, measured from the ambulance at sort time, so the crew walks
-                // outward from the vehicle.
+                // outward from the vehicle. A body the game cleaned up meanwhile has no position.
+                nearbyInjured.RemoveAll(p => !p || !p.Exists());
                 nearbyInjured.Sort((p1, p2) => Vector3.Distance(p1.Position, customAmbulance.Position).CompareTo(Vector3.Distance(p2.Position, customAmbulance.Position)));
             }
 
@@ -210,9 +211,11 @@ namespace CustomInjuredMod
                         AttachBagToMedic(customMedic2);
 
                         // Without an ambulance the whole patient loop ends; later patients are
-                        // neither treated nor counted.
+                        // neither treated nor counted. The gurney goes and the patient is released.
                         if (!customAmbulance || !customAmbulance.Exists())
                         {
+                            if (bag && bag.Exists()) bag.Delete();
+                            if (patient && patient.Exists()) patient.Dismiss();
                             break;
                         }
 
@@ -344,7 +347,7 @@ namespace CustomInjuredMod
                     if (inVeh1 && inVeh2) break;
                 }
                 GameFiber.Sleep(1500);
-                customAmbulance.IsSirenOn = false;
+                if (customAmbulance && customAmbulance.Exists()) customAmbulance.IsSirenOn = false;
                 // Medic 1 drives if seated, otherwise medic 2 if seated; if neither is in a
                 // vehicle the ambulance is left parked.
                 if (customMedic1 && customMedic1.Exists() && customMedic1.IsAlive && customMedic1.IsInAnyVehicle(false))

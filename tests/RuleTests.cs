@@ -92,6 +92,24 @@ namespace CustomInjuredMod.Tests
         }
 
         [Fact]
+        public void CallEms_APlayerPedLostMidSequenceLeavesTheLoopRunning()
+        {
+            using (var game = new Session())
+            {
+                game.GoDown();
+                game.Press(Keys.E);
+                game.Wait(45);
+                game.Player.Delete();
+                game.Wait(10);
+                Assert.True(game.Shown("ERREUR RÉCUPÉRÉE DANS LA BOUCLE PRINCIPALE"));
+                Assert.Equal(new object[] { Game.LocalPlayer, false }, game.LastCall("SET_POLICE_IGNORE_PLAYER"));
+                GameHost.NewPlayerPed("mp_m_freemode_01", new Vector3(409f, -1013f, 29f)).Health = 115;
+                game.Wait(0.1);
+                Assert.True(game.OnScreen("[E] CALL EMERGENCY"));
+            }
+        }
+
+        [Fact]
         public void Aftermath_SkipsAPatientThatAnotherMedicTreats()
         {
             using (var game = new Session())

@@ -1,5 +1,6 @@
 // Stand-in for RAGE Plugin Hook's entities: peds, vehicles, objects and blips of the flat world.
-// Each converts to false when null or deleted.
+// Each converts to false when null or deleted; a deleted entity's position, health and
+// invincibility throw, as an invalid handle does in the game.
 using System;
 
 namespace Rage
@@ -9,6 +10,7 @@ namespace Rage
         private static int lastHandle;
         private readonly int handle = ++lastHandle;
         private bool deleted;
+        private Vector3 position;
 
         protected Entity(Model model, Vector3 position, float heading)
         {
@@ -19,13 +21,15 @@ namespace Rage
         }
 
         public Model Model { get; }
-        public virtual Vector3 Position { get; set; }
+        public virtual Vector3 Position { get => Valid(position); set => position = Valid(value); }
         public float Heading { get; set; }
         public Vector3 Velocity { get; set; }
         public bool IsPersistent { get; set; }
         public bool IsCollisionEnabled { get; set; } = true;
 
         public bool Exists() => !deleted;
+
+        protected T Valid<T>(T value) => deleted ? throw new InvalidOperationException(this + " is no longer valid.") : value;
 
         public static implicit operator bool(Entity entity) => entity != null && entity.Exists();
 
@@ -57,11 +61,14 @@ namespace Rage
             Tasks = new TaskInvoker(this);
         }
 
-        public int Health { get; set; } = 200;
+        private int health = 200;
+        private bool isInvincible;
+
+        public int Health { get => Valid(health); set => health = Valid(value); }
         public int MaxHealth { get; set; } = 200;
         public bool IsDead => Health <= 0;
         public bool IsAlive => !IsDead;
-        public bool IsInvincible { get; set; }
+        public bool IsInvincible { get => Valid(isInvincible); set => isInvincible = Valid(value); }
         public int Armor { get; set; }
         public bool IsRagdoll { get; set; }
         public bool BlockPermanentEvents { get; set; }

@@ -36,8 +36,12 @@ namespace Rage
             Screen.Clear();
             pressed.Clear();
             Game.Reset();
-            return Game.LocalPlayer.Character = new Ped(new Model(model), position, 0f);
+            return NewPlayerPed(model, position);
         }
+
+        /// <summary>The player gets a new ped there, as after a model change or a load.</summary>
+        public static Ped NewPlayerPed(string model, Vector3 position) =>
+            Game.LocalPlayer.Character = new Ped(new Model(model), position, 0f);
 
         /// <summary>The key is down during the next frame only.</summary>
         public static void PressKey(Keys key) => pressed.Add(key);
