@@ -3,9 +3,7 @@
 // as told by the commands it reads from standard input, one a line (see README.md).
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using LSPD_First_Response;
 using Rage;
@@ -17,7 +15,7 @@ internal static class Program
     private static void Main()
     {
         Ped player = GameHost.NewGame("mp_m_freemode_01", new Vector3(409f, -1013f, 29f));
-        PluginHost.LoadPlugins(Directory.GetFiles("Plugins/LSPDFR", "*.dll").Select(f => Assembly.Load(File.ReadAllBytes(f))));
+        PluginHost.LoadPlugins("Plugins/LSPDFR");
         PluginHost.GoOnDuty(true);
         Print();
         string line;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using LSPD_First_Response;
 using Rage;
@@ -30,7 +29,7 @@ namespace CustomInjuredMod.Tests
             if (settings != null) File.WriteAllText(IniPath, "[Settings]\n" + settings);
             Environment.CurrentDirectory = Folder;
             Player = GameHost.NewGame("mp_m_freemode_01", new Vector3(409f, -1013f, 29f));
-            PluginHost.LoadPlugins(Directory.GetFiles(plugins, "*.dll").Select(f => Assembly.Load(File.ReadAllBytes(f))));
+            PluginHost.LoadPlugins(plugins);
             PluginHost.GoOnDuty(true);
         }
 

@@ -1,7 +1,8 @@
 // The host side of the LSPD First Response stand-in, for the example and the tests: loads the
-// plug-ins of given assemblies, puts the player on or off duty, and unloads them.
+// plug-ins of a folder, puts the player on or off duty, and unloads them.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using LSPD_First_Response.Mod.API;
@@ -13,10 +14,13 @@ namespace LSPD_First_Response
         internal static readonly List<Assembly> Assemblies = new List<Assembly>();
         private static readonly List<Plugin> plugins = new List<Plugin>();
 
-        /// <summary>Creates each Plugin subclass of the assemblies and calls its Initialize.</summary>
-        public static void LoadPlugins(IEnumerable<Assembly> assemblies)
+        /// <summary>
+        /// Loads every DLL of the folder afresh, from its bytes, then creates each Plugin subclass
+        /// and calls its Initialize.
+        /// </summary>
+        public static void LoadPlugins(string folder)
         {
-            List<Assembly> loaded = assemblies.ToList();
+            List<Assembly> loaded = Directory.GetFiles(folder, "*.dll").Select(f => Assembly.Load(File.ReadAllBytes(f))).ToList();
             Assemblies.AddRange(loaded);
             foreach (Type type in loaded.SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(typeof(Plugin)) && !t.IsAbstract))
             {
