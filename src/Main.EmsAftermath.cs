@@ -189,7 +189,7 @@ namespace CustomInjuredMod
                             {
                                 GameFiber.Yield();
                             }
-                            NativeFunction.Natives.ATTACH_ENTITY_TO_ENTITY(patient, bag, 0, 0.0f, 0.0f, pOffZ, 0.0f, 0.0f, 90.0f, false, false, false, false, 0, true);
+                            NativeFunction.Natives.ATTACH_ENTITY_TO_ENTITY(patient, bag, 0, pOffX, pOffY, pOffZ, pRotX, pRotY, pRotZ, false, false, false, false, 0, true);
                             NativeFunction.Natives.TASK_PLAY_ANIM(patient, "amb@world_human_sunbathe@male@back@base", "base", 8.0f, -8.0f, -1, 1, 0, false, false, false);
 
                             // customMedic1 carries when alive, otherwise customMedic2, which is
@@ -197,7 +197,7 @@ namespace CustomInjuredMod
                             Ped attachMedic = (customMedic1 && customMedic1.IsAlive) ? customMedic1 : customMedic2;
                             if (attachMedic && attachMedic.Exists() && attachMedic.IsAlive)
                             {
-                                NativeFunction.Natives.ATTACH_ENTITY_TO_ENTITY(bag, attachMedic, 0, 0.0f, sOffY, -1.0f, 0.0f, 0.0f, sRotZ, false, false, false, false, 0, true);
+                                NativeFunction.Natives.ATTACH_ENTITY_TO_ENTITY(bag, attachMedic, 0, sOffX, sOffY, sOffZ, sRotX, sRotY, sRotZ, false, false, false, false, 0, true);
 
                                 NativeFunction.Natives.REQUEST_ANIM_DICT("anim@heists@box_carry@");
                                 while (!NativeFunction.Natives.HAS_ANIM_DICT_LOADED<bool>("anim@heists@box_carry@"))

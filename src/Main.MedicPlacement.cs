@@ -37,9 +37,7 @@ namespace CustomInjuredMod
                 target.Z = (groundZ != 0f) ? groundZ : patient.Position.Z;
                 
                 customMedic2.Position = target;
-                // Medic 2's heading reuses the bag's Y rotation, so changing bagRotY also turns
-                // this medic.
-                customMedic2.Heading  = patient.Heading - bagRotY;
+                customMedic2.Heading  = patient.Heading - 180f;
             }
         }
 
@@ -57,7 +55,7 @@ namespace CustomInjuredMod
 
                 NativeFunction.Natives.ATTACH_ENTITY_TO_ENTITY(
                     customBag, medic, medic.GetBoneIndex(PedBoneId.RightHand),
-                    bagOffX, 0f, 0f, 90f, bagRotY, 90f,
+                    bagOffX, bagOffY, bagOffZ, bagRotX, bagRotY, bagRotZ,
                     false, false, false, false, 2, true);
             }
         }

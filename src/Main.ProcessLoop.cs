@@ -151,8 +151,8 @@ namespace CustomInjuredMod
                         int minutes = timeLeft / 60; int seconds = timeLeft % 60;
                         string timeText = string.Format("{0:D2}:{1:D2}", minutes, seconds);
                         DrawText(timeText, 0.5f, 0.35f, 0.6f, 4, 200, 50, 50, 255, true);
-                        DrawText(msgStatus, 0.5f, bagOffX, 0.35f, 0, 255, 255, 255, 255, true);
-                        DrawText(msgCriticalInjury, 0.5f, 0.48f, bagOffX, 4, 200, 50, 50, 255, true);
+                        DrawText(msgStatus, 0.5f, 0.45f, 0.35f, 0, 255, 255, 255, 255, true);
+                        DrawText(msgCriticalInjury, 0.5f, 0.48f, 0.45f, 4, 200, 50, 50, 255, true);
 
                         // BOUTON ACCEPTER MORT
                         int acceptR = canAccept ? 180 : 80; int acceptG = canAccept ? 40 : 80; int acceptB = canAccept ? 40 : 80;
@@ -208,7 +208,7 @@ namespace CustomInjuredMod
                             {
                                 GameFiber.Yield();
                                 NativeFunction.Natives.DRAW_RECT(0.5f, 0.5f, 2.0f, 2.0f, 0, 0, 0, 255);
-                                DrawText(customDaysText, 0.5f, bagOffX, 0.8f, 4, 255, 255, 255, 255, true);
+                                DrawText(customDaysText, 0.5f, 0.45f, 0.8f, 4, 255, 255, 255, 255, true);
                             }
 
                             // OUVERTURE AUTOMATIQUE DES YEUX

@@ -29,8 +29,8 @@ namespace CustomInjuredMod
         
 
         /// <summary>
-        /// Paramedic offsets are relative to the officer, so they assume the officer's heading when
-        /// positions are applied.
+        /// Offset and rotation of a revived patient on the gurney (p), then of the gurney on the
+        /// medic who carries it (s).
         /// </summary>
         private const float pOffX = 0f; // Position ambulancier 1, si le premier face à l'offi. Position x
         private const float pOffY = 0f; // Position ambulancier 1, si le premier face à l'offi. Position y
