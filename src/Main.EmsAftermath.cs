@@ -139,9 +139,8 @@ namespace CustomInjuredMod
 
                 // CPR lasts a fixed 15 seconds. Only the handle is checked inside the loop; Exists
                 // is checked once after it.
-                uint timeout = Game.GameTime;
-                uint cpr_time = timeout + 15000; 
-                while (Game.GameTime < cpr_time)
+                uint cprEndTime = Game.GameTime + 15000;
+                while (Game.GameTime < cprEndTime)
                 {
                     GameFiber.Yield();
                     if (!patient)
@@ -170,18 +169,18 @@ namespace CustomInjuredMod
                     patient.IsRagdoll = false;
                     patient.Tasks.ClearImmediately();
 
-                    Model bagModel = new Model("strykergurney");
-                    bagModel.Load();
+                    Model gurneyModel = new Model("strykergurney");
+                    gurneyModel.Load();
                     // An invalid model ends this wait at once; the survivor is then counted as
                     // saved but left standing, with no carry and no ambulance trip.
-                    while (bagModel.IsValid && !bagModel.IsLoaded) { GameFiber.Yield(); }
+                    while (gurneyModel.IsValid && !gurneyModel.IsLoaded) { GameFiber.Yield(); }
 
-                    if (bagModel.IsValid && bagModel.IsLoaded)
+                    if (gurneyModel.IsValid && gurneyModel.IsLoaded)
                     {
-                        Rage.Object bag = new Rage.Object(bagModel, patient.Position);
-                        if (bag && bag.Exists())
+                        Rage.Object gurney = new Rage.Object(gurneyModel, patient.Position);
+                        if (gurney && gurney.Exists())
                         {
-                            bag.IsCollisionEnabled = false;
+                            gurney.IsCollisionEnabled = false;
                             patient.IsCollisionEnabled = false;
 
                             NativeFunction.Natives.REQUEST_ANIM_DICT("amb@world_human_sunbathe@male@back@base");
@@ -189,7 +188,7 @@ namespace CustomInjuredMod
                             {
                                 GameFiber.Yield();
                             }
-                            NativeFunction.Natives.ATTACH_ENTITY_TO_ENTITY(patient, bag, 0, pOffX, pOffY, pOffZ, pRotX, pRotY, pRotZ, false, false, false, false, 0, true);
+                            NativeFunction.Natives.ATTACH_ENTITY_TO_ENTITY(patient, gurney, 0, pOffX, pOffY, pOffZ, pRotX, pRotY, pRotZ, false, false, false, false, 0, true);
                             NativeFunction.Natives.TASK_PLAY_ANIM(patient, "amb@world_human_sunbathe@male@back@base", "base", 8.0f, -8.0f, -1, 1, 0, false, false, false);
 
                             // customMedic1 carries when alive, otherwise customMedic2, which is
@@ -197,7 +196,7 @@ namespace CustomInjuredMod
                             Ped attachMedic = (customMedic1 && customMedic1.IsAlive) ? customMedic1 : customMedic2;
                             if (attachMedic && attachMedic.Exists() && attachMedic.IsAlive)
                             {
-                                NativeFunction.Natives.ATTACH_ENTITY_TO_ENTITY(bag, attachMedic, 0, sOffX, sOffY, sOffZ, sRotX, sRotY, sRotZ, false, false, false, false, 0, true);
+                                NativeFunction.Natives.ATTACH_ENTITY_TO_ENTITY(gurney, attachMedic, 0, sOffX, sOffY, sOffZ, sRotX, sRotY, sRotZ, false, false, false, false, 0, true);
 
                                 NativeFunction.Natives.REQUEST_ANIM_DICT("anim@heists@box_carry@");
                                 while (!NativeFunction.Natives.HAS_ANIM_DICT_LOADED<bool>("anim@heists@box_carry@"))
@@ -214,21 +213,18 @@ namespace CustomInjuredMod
                         // neither treated nor counted. The gurney goes and the patient is released.
                         if (!customAmbulance || !customAmbulance.Exists())
                         {
-                            if (bag && bag.Exists()) bag.Delete();
+                            if (gurney && gurney.Exists()) gurney.Delete();
                             if (patient && patient.Exists()) patient.Dismiss();
                             break;
                         }
-
-                        Ped m1_ = customMedic1;
-                        Ped m2_ = customMedic2;
 
                         // Both targets sit 4.5 units behind the ambulance's centre: medic 1 goes
                         // to the rear, medic 2 1.5 units to its right.
                         Vector3 entrance = customAmbulance.GetOffsetPosition(new Vector3(0f, -4.5f, 0f));
                         Vector3 drivePos = customAmbulance.GetOffsetPosition(new Vector3(1.5f, -4.5f, 0f));
 
-                        if (m2_ && m2_.Exists() && m2_.IsAlive) NativeFunction.Natives.TASK_GO_TO_COORD_ANY_MEANS(m2_, drivePos.X, drivePos.Y, drivePos.Z, 1.0f, 0, false, 0, 0.0f);
-                        if (m1_ && m1_.Exists() && m1_.IsAlive) NativeFunction.Natives.TASK_GO_TO_COORD_ANY_MEANS(m1_, entrance.X, entrance.Y, entrance.Z, 1.0f, 0, false, 0, 0.0f);
+                        if (customMedic2 && customMedic2.Exists() && customMedic2.IsAlive) NativeFunction.Natives.TASK_GO_TO_COORD_ANY_MEANS(customMedic2, drivePos.X, drivePos.Y, drivePos.Z, 1.0f, 0, false, 0, 0.0f);
+                        if (customMedic1 && customMedic1.Exists() && customMedic1.IsAlive) NativeFunction.Natives.TASK_GO_TO_COORD_ANY_MEANS(customMedic1, entrance.X, entrance.Y, entrance.Z, 1.0f, 0, false, 0, 0.0f);
 
                         bool doorsOpened = false;
                         // Waits at most 90 seconds. The animation is replayed while walking
@@ -247,7 +243,7 @@ namespace CustomInjuredMod
 
                             // The rear doors open once medic 2 reaches its spot, or straight away
                             // if medic 2 is gone.
-                            if (!doorsOpened && (!(m2_ && m2_.Exists() && m2_.IsAlive) || Vector3.Distance(m2_.Position, drivePos) <= 2.0f))
+                            if (!doorsOpened && (!(customMedic2 && customMedic2.Exists() && customMedic2.IsAlive) || Vector3.Distance(customMedic2.Position, drivePos) <= 2.0f))
                             {
                                 if (customAmbulance && customAmbulance.Exists())
                                 {
@@ -259,7 +255,7 @@ namespace CustomInjuredMod
 
                             // Loading begins only after the doors are open and medic 1 is within
                             // 2.5 units of the rear, or medic 1 is gone.
-                            if (doorsOpened && ((m1_ && m1_.Exists() && m1_.IsAlive && Vector3.Distance(m1_.Position, entrance) <= 2.5f) || !(m1_ && m1_.Exists() && m1_.IsAlive)))
+                            if (doorsOpened && ((customMedic1 && customMedic1.Exists() && customMedic1.IsAlive && Vector3.Distance(customMedic1.Position, entrance) <= 2.5f) || !(customMedic1 && customMedic1.Exists() && customMedic1.IsAlive)))
                             {
                                 break;
                             }
@@ -270,7 +266,7 @@ namespace CustomInjuredMod
 
                         GameFiber.Sleep(3000);
 
-                        if (bag && bag.Exists()) bag.Delete();
+                        if (gurney && gurney.Exists()) gurney.Delete();
                         // Loading a saved patient means deleting the ped and gurney; the survivor
                         // never takes a seat in the vehicle.
                         if (patient && patient.Exists()) patient.Delete();
@@ -326,8 +322,8 @@ namespace CustomInjuredMod
                 if (customAmbulance && customAmbulance.Exists()) loc = World.GetStreetName(customAmbulance.Position);
                 else if (Game.LocalPlayer.Character && Game.LocalPlayer.Character.Exists()) loc = World.GetStreetName(Game.LocalPlayer.Character.Position);
 
-                string fullGps = $"~o~{loc}~n~~w~{msgTotalPatients} ~b~{totalPatients}~n~~w~{msgSavedPatients} ~g~{savedPatients}~n~~w~{msgDeceasedPatients} ~r~{deceasedPatients}";
-                Game.DisplayNotification("CHAR_CALL911", "CHAR_CALL911", msgReportTitle, msgReportSubtitle, fullGps);
+                string reportText = $"~o~{loc}~n~~w~{msgTotalPatients} ~b~{totalPatients}~n~~w~{msgSavedPatients} ~g~{savedPatients}~n~~w~{msgDeceasedPatients} ~r~{deceasedPatients}";
+                Game.DisplayNotification("CHAR_CALL911", "CHAR_CALL911", msgReportTitle, msgReportSubtitle, reportText);
             }
 
             if (customAmbulance && customAmbulance.Exists())
