@@ -1,6 +1,4 @@
-using System.Windows.Forms;
 using LSPD_First_Response.Mod.API;
-using LSPD_First_Response.Mod.API.Events;
 using Rage;
 using Rage.Native;
 

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using LSPD_First_Response.Mod.API;
 using Rage;

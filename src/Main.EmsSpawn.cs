@@ -1,5 +1,3 @@
-using System;
-using System.Windows.Forms;
 using Rage;
 using Rage.Native;
 using LSPD_First_Response.Mod.API;

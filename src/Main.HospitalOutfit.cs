@@ -1,5 +1,3 @@
-using System.Media;
-using System.Windows.Forms;
 using LSPD_First_Response.Mod.API;
 using Rage;
 using Rage.Native;

@@ -1,7 +1,5 @@
 using System;
-using System.Windows.Forms;
 using LSPD_First_Response.Mod.API;
-using LSPD_First_Response.Engine.Scripting.Entities;
 using Rage;
 using Rage.Native;
 

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using LSPD_First_Response.Mod.API;
 using Rage;
-using Rage.Attributes;
 using Rage.Native;
 
 namespace CustomInjuredMod
@@ -207,7 +206,7 @@ NPCSurvivalRate=40
                 File.WriteAllText(iniPath, defaultIni);
             }
 
-            var config = new Rage.InitializationFile(iniPath);
+            var config = new InitializationFile(iniPath);
             // Integer reads take the default when the key is missing; no range check is applied,
             // so values such as a negative survival rate or cooldown are kept as written.
             healthThreshold = config.ReadInt32("Settings", "HealthThreshold", 115);

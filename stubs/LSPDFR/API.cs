@@ -29,11 +29,3 @@ namespace LSPD_First_Response.Mod.API.Events
 {
     public delegate void OnDutyStateChangedEventHandler(bool onDuty);
 }
-
-namespace LSPD_First_Response.Engine.Scripting.Entities
-{
-    /// <summary>A person's identity in LSPDFR; here only so that the namespace the plug-in imports exists.</summary>
-    public class Persona
-    {
-    }
-}

@@ -95,13 +95,3 @@ namespace Rage
         AllowMedianCrossing = 262144,
     }
 }
-
-namespace Rage.Attributes
-{
-    /// <summary>Describes a plug-in to RPH; the plug-in imports the namespace.</summary>
-    [AttributeUsage(AttributeTargets.Assembly)]
-    public sealed class PluginAttribute : Attribute
-    {
-        public PluginAttribute(string name) { }
-    }
-}
