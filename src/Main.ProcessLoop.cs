@@ -405,9 +405,9 @@ namespace CustomInjuredMod
                         // PHASE MASSAGE CARDIAQUE
                         uint cprStartTime = Game.GameTime;
                         // CPR lasts a fixed 30 seconds, whether one or two medics are present.
-                        uint cprDurationTime = cprStartTime + 30000;
+                        uint cprEndTime = cprStartTime + 30000;
 
-                        while (Game.GameTime < cprDurationTime)
+                        while (Game.GameTime < cprEndTime)
                         {
                             GameFiber.Yield();
                             DrawInjuredScreenEffect();
